@@ -5,8 +5,8 @@ namespace PeldaVio
 {
 	class ConstServerUrl
 	{
-		private static readonly String USER_SERVER_URL = "https://user.mediaportal.example/portal-api";
-		private static readonly String MEDIA_SERVER_URL = "https://app.mediaportal.example/portal-app";
+		private static readonly String USER_SERVER_URL = Environment.GetEnvironmentVariable("PELDAVIO_USER_SERVER_URL") ?? "https://user.mediaportal.example/portal-api";
+		private static readonly String MEDIA_SERVER_URL = Environment.GetEnvironmentVariable("PELDAVIO_MEDIA_SERVER_URL") ?? "https://app.mediaportal.example/portal-app";
 		
 		private static readonly String FRONT_VIEW_URL = "https://user.mediaportal.example/#";
 

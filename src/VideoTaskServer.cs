@@ -350,8 +350,8 @@ namespace PeldaVio
 				// instead of retrying.
 				if (setCount >= 20)
 				{
-					setDelayValue[0] = left_outDelay10Ms;
-					setDelayValue[1] = right_outDelay10Ms;
+					setDelayValue[0] = left_outDelay10Ms / 10;
+					setDelayValue[1] = right_outDelay10Ms / 10;
 					for (int i = 0; i < 2; i++)
 					{
 						var x = (MainWindow)father;
