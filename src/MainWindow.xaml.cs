@@ -89,9 +89,18 @@ namespace PeldaVio
             //设置窗口的边框是深色的
             WIN32Interop.SetTitleBkColor(hwnd, color);
 
+            // Nobody has signed in: reopen with the saved login; only when that fails, send the
+            // not-signed-in info and ask for a new sign-in.
             if (!MemberServer.GetInstance().ServerEnable)
             {
-                ShowUserLogin();
+                MemberServer.GetInstance().AppReLogin(new MemberServer.ValueReturnedHandler(value =>
+                {
+                    if (!value)
+                    {
+                        MemberServer.GetInstance().SendNooneLoginInfo();
+                        ShowUserLogin();
+                    }
+                }));
             }
         }
 
@@ -103,11 +112,33 @@ namespace PeldaVio
             PushServer.GetInstance(1).Exit();
         }
 
+        private void ToShowUserLogin()
+        {
+            try
+            {
+                UserLogin userLogin = new UserLogin();
+                userLogin.Owner = this;
+                userLogin.ShowDialog();
+            }
+            catch { }
+        }
+
+        private delegate void ShowUserLoginCallback();
         private void ShowUserLogin()
         {
-            UserLogin userLogin = new UserLogin();
-            userLogin.Owner = this;
-            userLogin.ShowDialog();
+            if (!this.Dispatcher.CheckAccess())
+            {
+                try
+                {
+                    ShowUserLoginCallback theCallback = new ShowUserLoginCallback(ToShowUserLogin);
+                    this.Dispatcher.Invoke(theCallback);
+                }
+                catch { }
+            }
+            else
+            {
+                ToShowUserLogin();
+            }
         }
 
         private void login_btn_Click(object sender, RoutedEventArgs e)

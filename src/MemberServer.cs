@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
 
@@ -63,6 +66,74 @@ namespace PeldaVio
             _userId = userId;
         }
 
+        public delegate void ValueReturnedHandler(bool value);
+
+        /// <summary>
+        /// Signs the saved login in again and calls the handler once with whether the user is now
+        /// signed in: false also when nothing was saved or it can't be read (then nothing is
+        /// posted), the reply says no, or no reply came. The handler may run on a worker thread.
+        /// </summary>
+        public void AppReLogin(ValueReturnedHandler handler)
+        {
+            string userId = null;
+            string token = null;
+            try
+            {
+                JObject saved = JObject.Parse(EncryptionUtils.GetDecryptData(StorageServer.ReadToken()));
+                userId = saved.Value<string>("userId");
+                token = saved.Value<string>("token");
+            }
+            catch { }
+            if (userId == null || token == null)
+            {
+                handler(false);
+                return;
+            }
+
+            PostData(ConstServerUrl.USER_APP_RE_LOGIN_URL, EncryptionUtils.GetAppReLoginText(MachineUtils.CpuSerialNumber, MachineUtils.DiskSerialNumber, userId, token),
+                (sender, events) => handler(events.SuccessFlag && ReLoginResult(events.Response)));
+        }
+
+        /// <summary>
+        /// Reads the reply as UserLogin.login_result reads the sign-in reply, and on success signs
+        /// the user in and saves the new login.
+        /// </summary>
+        private bool ReLoginResult(HttpWebResponse response)
+        {
+            try
+            {
+                if (response.StatusCode == HttpStatusCode.OK)
+                {
+                    String str = "";
+                    using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        str = sr.ReadToEnd();
+                    }
+
+                    JObject jsonData = JObject.Parse(str);
+                    if (jsonData.Value<bool>("success"))
+                    {
+                        JObject bodyJson = JObject.Parse(EncryptionUtils.GetDecryptData(jsonData.Value<string>("data")));
+
+                        string cpuId = MachineUtils.CpuSerialNumber;
+                        string diskId = MachineUtils.DiskSerialNumber;
+                        string token_ = bodyJson.Value<string>("token");
+                        string userId_ = bodyJson.Value<string>("userId");
+                        string userName_ = bodyJson.Value<string>("userName");
+
+                        if (cpuId == bodyJson.Value<string>("cpuId") && diskId == bodyJson.Value<string>("diskId") && token_ != null && userId_ != null && userName_ != null)
+                        {
+                            SetMemberInfo(userId_, userName_, token_, bodyJson.Value<int>("memberFlag"), bodyJson.Value<long>("expireTick"), bodyJson.Value<string>("memberExpire"));
+                            StorageServer.SaveToken(EncryptionUtils.GetSaveLoginText(cpuId, diskId, token_, userId_));
+                            return true;
+                        }
+                    }
+                }
+            }
+            catch (Exception) { }
+            return false;
+        }
+
         /// <summary>
         /// Posts what was cast to a side to the media server and does not wait for the reply.
         /// </summary>
@@ -78,12 +149,29 @@ namespace PeldaVio
                 root["title"] = title;
             }
 
+            PostData(ConstServerUrl.MEDIA_INFO_UPLOAD_URL, EncryptionUtils.GetUpdataInfo(root), null);
+        }
+
+        /// <summary>
+        /// Posts this machine's ids when nobody signs in and does not wait for the reply.
+        /// </summary>
+        public void SendNooneLoginInfo()
+        {
+            PostData(ConstServerUrl.NOONE_LOGIN_URL, EncryptionUtils.GetNooneLoginText(MachineUtils.CpuSerialNumber, MachineUtils.DiskSerialNumber), null);
+        }
+
+        /// <summary>
+        /// Posts fromDevice 1 and the data; a null handler does not wait for the reply.
+        /// </summary>
+        private static void PostData(string url, string data, HttpClientUtil.HttpClientResponseEventHandler handler)
+        {
             Dictionary<string, string> dic = new Dictionary<string, string>();
             dic.Add("fromDevice", "1");
-            dic.Add("data", EncryptionUtils.GetUpdataInfo(root));
+            dic.Add("data", data);
 
             HttpClientUtil httpRequest = new HttpClientUtil();
-            httpRequest.CreatePostHttpResponse(ConstServerUrl.MEDIA_INFO_UPLOAD_URL, dic, 20000, null, Encoding.UTF8, null);
+            httpRequest.HttpClientResponseHandler += handler;
+            httpRequest.CreatePostHttpResponse(url, dic, 20000, null, Encoding.UTF8, null);
         }
     }
 }

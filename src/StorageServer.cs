@@ -19,5 +19,13 @@ namespace PeldaVio
             Directory.CreateDirectory(Path.GetDirectoryName(TokenFile));
             File.WriteAllText(TokenFile, text);
         }
+
+        /// <summary>
+        /// The text SaveToken saved last, or "" when none was saved.
+        /// </summary>
+        public static string ReadToken()
+        {
+            return File.Exists(TokenFile) ? File.ReadAllText(TokenFile) : "";
+        }
     }
 }

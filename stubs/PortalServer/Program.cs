@@ -1,8 +1,10 @@
 // Stand-in for the maker's user and media servers that ConstServerUrl names, which cannot be had.
 // It speaks the program's texts through src/EncryptionUtils.cs. It sends no text message and
-// takes any code, prints the cast information uploaded to it, and serves the hot cast in
-// hotplay.json. It sells nothing: every user it signs in has no membership.
+// takes any code, reopens a login with the token it gave while it runs, prints the cast and
+// not-signed-in information sent to it, and serves the hot cast in hotplay.json. It sells
+// nothing: every user it signs in has no membership.
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
@@ -16,6 +18,9 @@ namespace PeldaVio.PortalServer
 {
     class Program
     {
+        // The token given to each userId at mobileCodeAppLogin, while this run lasts.
+        private static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+
         static void Main(string[] args)
         {
             string prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8090/";
@@ -62,24 +67,28 @@ namespace PeldaVio.PortalServer
                 }
                 else
                 {
-                    JObject user = new JObject();
-                    user["cpuId"] = login["cpuId"];
-                    user["diskId"] = login["diskId"];
-                    user["token"] = CryptoRandomStringGenerator.Generate(32);
-                    user["userId"] = "u" + form["phone"];
-                    user["userName"] = form["phone"];
-                    user["memberFlag"] = 0;
-                    user["expireTick"] = 0;
-                    user["memberExpire"] = "";
-                    // Made the way EncryptionUtils.GetDecryptData reads it back.
-                    string str = CryptoRandomStringGenerator.Generate(10);
-                    reply = Reply(true);
-                    reply["data"] = str + EncryptionUtils.AESEncrypt(user.ToString(Formatting.None), str + "<KEY1>");
+                    string userId = "u" + form["phone"];
+                    tokens[userId] = CryptoRandomStringGenerator.Generate(32);
+                    reply = UserReply(login, userId);
                 }
             }
-            else if (path == "portal-app/info")
+            else if (path == "portal-api/user/appLogin")
             {
-                Console.WriteLine("info: " + EncryptionUtils.GetDecryptInfoData(form["data"]));
+                // Reopens only with the token this run gave that user at mobileCodeAppLogin.
+                JObject login = ReadJson(EncryptionUtils.GetDecryptData(form["data"]));
+                string token;
+                if (login != null && tokens.TryGetValue(login.Value<string>("userId") ?? "", out token) && token == login.Value<string>("token"))
+                {
+                    reply = UserReply(login, login.Value<string>("userId"));
+                }
+                else
+                {
+                    reply = Reply(false, "登录已失效，请重新登录");
+                }
+            }
+            else if (path == "portal-app/info" || path == "portal-app/getInfo")
+            {
+                Console.WriteLine(path.Substring("portal-app/".Length) + ": " + EncryptionUtils.GetDecryptInfoData(form["data"]));
                 reply = Reply(true);
             }
             else if (path == "portal-app/list/hotPlayList")
@@ -99,6 +108,27 @@ namespace PeldaVio.PortalServer
             ctx.Response.ContentType = "application/json; charset=utf-8";
             ctx.Response.ContentLength64 = bs.Length;
             ctx.Response.OutputStream.Write(bs, 0, bs.Length);
+        }
+
+        /// <summary>
+        /// The signed-in user, with the machine ids sent and the token given to the user.
+        /// </summary>
+        private static JObject UserReply(JObject login, string userId)
+        {
+            JObject user = new JObject();
+            user["cpuId"] = login["cpuId"];
+            user["diskId"] = login["diskId"];
+            user["token"] = tokens[userId];
+            user["userId"] = userId;
+            user["userName"] = userId.Substring(1);
+            user["memberFlag"] = 0;
+            user["expireTick"] = 0;
+            user["memberExpire"] = "";
+            // Made the way EncryptionUtils.GetDecryptData reads it back.
+            string str = CryptoRandomStringGenerator.Generate(10);
+            JObject reply = Reply(true);
+            reply["data"] = str + EncryptionUtils.AESEncrypt(user.ToString(Formatting.None), str + "<KEY1>");
+            return reply;
         }
 
         private static JObject Reply(bool success, string msg = null)

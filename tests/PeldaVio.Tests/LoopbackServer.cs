@@ -11,20 +11,26 @@ namespace PeldaVio.Tests
 {
     /// <summary>
     /// A listener on this machine that records each request and answers it with a set status
-    /// and text.
+    /// and text; the text may be changed between requests.
     /// </summary>
     sealed class LoopbackServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly BlockingCollection<(string Path, string Body)> requests = new BlockingCollection<(string, string)>();
 
+        private readonly int status;
+
         public string Prefix { get; } = FreePrefix();
+
+        public volatile string Reply;
 
         public LoopbackServer(int status = 200, string reply = "hello")
         {
+            this.status = status;
+            Reply = reply;
             listener.Prefixes.Add(Prefix);
             listener.Start();
-            listener.BeginGetContext(Answer, (status, reply));
+            listener.BeginGetContext(Answer, null);
         }
 
         /// <summary>
@@ -50,8 +56,8 @@ namespace PeldaVio.Tests
             {
                 return; // closed
             }
-            listener.BeginGetContext(Answer, result.AsyncState);
-            var (status, reply) = ((int, string))result.AsyncState;
+            listener.BeginGetContext(Answer, null);
+            string reply = Reply;
             using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
             {
                 requests.Add((ctx.Request.Url.AbsolutePath, reader.ReadToEnd()));

@@ -1,8 +1,8 @@
-using System.IO;
 using Xunit;
 
 namespace PeldaVio.Tests
 {
+    [Collection("MemberServer")]
     public class StorageServerTests
     {
         [Fact]
@@ -11,7 +11,7 @@ namespace PeldaVio.Tests
             StorageServer.SaveToken("first login text");
             StorageServer.SaveToken("second");
 
-            Assert.Equal("second", File.ReadAllText(StorageServer.TokenFile));
+            Assert.Equal("second", StorageServer.ReadToken());
         }
     }
 }
