@@ -60,7 +60,7 @@ namespace PeldaVio
         }
         /// <summary>
         /// Uses only the first drive WMI lists, so the result depends on enumeration order. It is
-        /// an empty string when no drive is listed.
+        /// an empty string when no drive is listed or that drive reports no serial number.
         /// </summary>
         private static string GetDiskSerialNumber()
         {
@@ -68,7 +68,7 @@ namespace PeldaVio
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
             foreach (ManagementObject share in searcher.Get())
             {
-                disk = share["SerialNumber"].ToString();
+                disk = Convert.ToString(share["SerialNumber"]);
                 break;
             }
             return disk;

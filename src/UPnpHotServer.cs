@@ -129,13 +129,13 @@ namespace PeldaVio
         {
             DateTime dt = DateTime.Now;
             string dtstr = dt.ToString("yyyy-MM-dd HH:mm:ss.fff  ");
-            // The extra trailing zero byte keeps the decoded text terminated even though the
-            // native buffer is not assumed to be.
+            // The extra trailing zero byte keeps the buffer terminated even though the native
+            // buffer is not assumed to be; only the b message bytes are decoded.
             byte[] bs = new byte[b + 1];
             bs[b] = 0;
             Marshal.Copy(a, bs, 0, b);
             Marshal.FreeCoTaskMem(a);
-            string str = System.Text.Encoding.UTF8.GetString(bs);
+            string str = System.Text.Encoding.UTF8.GetString(bs, 0, b);
             System.Console.WriteLine("\n\n" + str + "\n\n");
             try
             {

@@ -88,13 +88,13 @@ namespace PeldaVio
             DateTime now = DateTime.Now;
             string str_now = now.ToString("yyyy-MM-dd HH:mm:ss.fff  ");
 
-            // One extra byte is zeroed so the copied buffer ends in a terminator; UTF8.GetString
-            // still decodes it as a trailing '\0' character.
+            // One extra byte is zeroed so the copied buffer ends in a terminator; only the b
+            // message bytes are decoded, so no '\0' character ends the text.
             byte[] buff = new byte[b + 1];
             buff[b] = 0;
             Marshal.Copy(a, buff, 0, b);
             Marshal.FreeCoTaskMem(a);
-            string recvstr = Encoding.UTF8.GetString(buff);
+            string recvstr = Encoding.UTF8.GetString(buff, 0, b);
 
             Console.WriteLine("\n\n" + recvstr + "\n\n");
 

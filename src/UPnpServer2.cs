@@ -116,7 +116,7 @@ namespace PeldaVio
             Marshal.Copy(a, dataBuf, 0, b);
             Marshal.FreeCoTaskMem(a);
 
-            string dataStr = System.Text.Encoding.UTF8.GetString(dataBuf);
+            string dataStr = System.Text.Encoding.UTF8.GetString(dataBuf, 0, b);
             Console.WriteLine("\n\n" + dataStr + "\n\n");
 
             try

@@ -119,7 +119,7 @@ namespace PeldaVio
 		private void queryFFmpegTimeout(object sender, EventArgs e)
 		{
 			// Sides still starting use up the same 80 ticks of 100 ms, about 8 s, before the
-			// address error is shown.
+			// address error is shown; such a tick is counted here only, not again below.
 			if (canQueryFlag[0] != 1 || canQueryFlag[1] != 1)
 			{
 				queryCount++;
@@ -298,7 +298,7 @@ namespace PeldaVio
 				}
 			}
 
-			if (!werteFlag)
+			if (!werteFlag && canQueryFlag[0] == 1 && canQueryFlag[1] == 1)
 			{
 				queryCount++;
 				if (queryCount >= 80)

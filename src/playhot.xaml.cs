@@ -111,10 +111,11 @@ namespace PeldaVio
                 PushServer.GetInstance(1).GetNowPlayInfo(out c2_Flag, out c2_IsPlaying, out c2_StartDts, out c2_StartTick,
                     out c2_BaseNum, out c2_BaseDen, out c2_PlayDts, out c2_RecordTick);
 
-                // -1 means the device is not playing or reported incomplete timing. Otherwise its
-                // last recorded dts is extrapolated by the ticks elapsed since it was recorded.
-                long c1_Index = -1;
-                long c2_Index = -1;
+                // long.MinValue means the device is not playing or reported incomplete timing, and
+                // lies below every window. Otherwise its last recorded dts is extrapolated by the
+                // ticks elapsed since it was recorded.
+                long c1_Index = long.MinValue;
+                long c2_Index = long.MinValue;
                 if (c1_IsPlaying == 1 && c1_PlayDts > 0 && c1_RecordTick > 0 && c1_BaseNum > 0 && c1_BaseDen > 0)
                 {
                     c1_Index = c1_PlayDts + (long)((double)(timeTick - c1_RecordTick) * c1_BaseDen / (c1_BaseNum * 1000));
@@ -319,7 +320,7 @@ namespace PeldaVio
             // 0 or 1 to fit playUri.
             playUriStatus[e.Step] = 0;
             playUri[e.Step] = e.Uri;
-            ToNextStep(e.Step);
+            ToNextStep(nowStep);
         }
 
 
@@ -333,7 +334,8 @@ namespace PeldaVio
             {
                 nowStep = step + 1;
                 SetStepInfo(nowStep);
-                upnpServer.SetStep(nowStep);
+                // The server's step is the keyed-step slot, not the step number.
+                upnpServer.SetStep(Math.Max(nowStepTextKeyIndex, 0));
             }
             else
             {
@@ -537,31 +539,31 @@ namespace PeldaVio
 
                 }
 
-                for (int i = lines.Length; i < 6; i++)
+                for (int i = 0; i < 6; i++)
                 {
                     if (i == 0)
                     {
-                        step_data0_Height.Height = new GridLength(0, GridUnitType.Pixel);
+                        step_data0_Height.Height = new GridLength(i < lines.Length ? 40 : 0, GridUnitType.Pixel);
                     }
                     else if (i == 1)
                     {
-                        step_data1_Height.Height = new GridLength(0, GridUnitType.Pixel);
+                        step_data1_Height.Height = new GridLength(i < lines.Length ? 40 : 0, GridUnitType.Pixel);
                     }
                     else if (i == 2)
                     {
-                        step_data2_Height.Height = new GridLength(0, GridUnitType.Pixel);
+                        step_data2_Height.Height = new GridLength(i < lines.Length ? 40 : 0, GridUnitType.Pixel);
                     }
                     else if (i == 3)
                     {
-                        step_data3_Height.Height = new GridLength(0, GridUnitType.Pixel);
+                        step_data3_Height.Height = new GridLength(i < lines.Length ? 40 : 0, GridUnitType.Pixel);
                     }
                     else if (i == 4)
                     {
-                        step_data4_Height.Height = new GridLength(0, GridUnitType.Pixel);
+                        step_data4_Height.Height = new GridLength(i < lines.Length ? 40 : 0, GridUnitType.Pixel);
                     }
                     else if (i == 5)
                     {
-                        step_data5_Height.Height = new GridLength(0, GridUnitType.Pixel);
+                        step_data5_Height.Height = new GridLength(i < lines.Length ? 40 : 0, GridUnitType.Pixel);
                     }
                 }
 
@@ -659,11 +661,10 @@ namespace PeldaVio
         private void sure_btn_Click(object sender, RoutedEventArgs e)
         {
             // Only unkeyed steps advance here; keyed steps advance from a web push or the cache
-            // dialog. Unlike ToNextStep, this neither updates upnpServer nor starts playback on
-            // the last step.
+            // dialog. ToNextStep also updates upnpServer and starts playback on the last step.
             if (nowStepTextKey == "")
             {
-                SetStepInfo(nowStep + 1);
+                ToNextStep(nowStep);
             }
         }
         private void cancel_btn_Click(object sender, RoutedEventArgs e)
