@@ -66,8 +66,8 @@ namespace PeldaVio
                 JObject json = data.Value<JObject>("data");
                 string dataTime = json.Value<string>("dataTime");
                 JArray list = json.Value<JArray>("list");
-                JObject step1 = (JObject)list[0];
-                JObject step2 = (JObject)list[1];
+                JObject item1 = (JObject)list[0];
+                JObject item2 = (JObject)list[1];
 
                 recordTime = DateTime.Parse(dataTime);
                 totalStepCount = step.Count;
@@ -80,14 +80,14 @@ namespace PeldaVio
                 Console.WriteLine("nowTime=" + nowTime);
 
                 // 当前样本
-                int it1_Index = step1.Value<int>("delay10Ms");
-                int it2_Index = step2.Value<int>("delay10Ms");
-                int it1_BaseNum = step1.Value<int>("baseNum");
-                int it2_BaseNum = step2.Value<int>("baseNum");
-                int it1_BaseDen = step1.Value<int>("baseDen");
-                int it2_BaseDen = step2.Value<int>("baseDen");
-                long it1_PlayDts = step1.Value<long>("playDts");
-                long it2_PlayDts = step2.Value<long>("playDts");
+                int it1_Delay10Ms = item1.Value<int>("delay10Ms");
+                int it2_Delay10Ms = item2.Value<int>("delay10Ms");
+                int it1_BaseNum = item1.Value<int>("baseNum");
+                int it2_BaseNum = item2.Value<int>("baseNum");
+                int it1_BaseDen = item1.Value<int>("baseDen");
+                int it2_BaseDen = item2.Value<int>("baseDen");
+                long it1_PlayDts = item1.Value<long>("playDts");
+                long it2_PlayDts = item2.Value<long>("playDts");
 
                 // 当前设备播放信息
                 TimeSpan ts = nowTime.Subtract(recordTime);
@@ -96,33 +96,33 @@ namespace PeldaVio
                 // plus delay10Ms*10, ±120000 ms, converted by baseDen/(baseNum*1000). For example,
                 // baseNum 1, baseDen 90000, elapsed 1000 ms and delay10Ms 50 give playDts-10665000
                 // to playDts+10935000.
-                long s1_MinDts = it1_PlayDts + (long)((double)(msDura + it1_Index * 10 + 120000 - 240000) * it1_BaseDen / (it1_BaseNum * 1000));
-                long s1_MaxDts = it1_PlayDts + (long)((double)(msDura + it1_Index * 10 + 120000) * it1_BaseDen / (it1_BaseNum * 1000));
-                long s2_MinDts = it2_PlayDts + (long)((double)(msDura + it2_Index * 10 + 120000 - 240000) * it2_BaseDen / (it2_BaseNum * 1000));
-                long s2_MaxDts = it2_PlayDts + (long)((double)(msDura + it2_Index * 10 + 120000) * it2_BaseDen / (it2_BaseNum * 1000));
+                long s1_MinDts = it1_PlayDts + (long)((double)(msDura + it1_Delay10Ms * 10 + 120000 - 240000) * it1_BaseDen / (it1_BaseNum * 1000));
+                long s1_MaxDts = it1_PlayDts + (long)((double)(msDura + it1_Delay10Ms * 10 + 120000) * it1_BaseDen / (it1_BaseNum * 1000));
+                long s2_MinDts = it2_PlayDts + (long)((double)(msDura + it2_Delay10Ms * 10 + 120000 - 240000) * it2_BaseDen / (it2_BaseNum * 1000));
+                long s2_MaxDts = it2_PlayDts + (long)((double)(msDura + it2_Delay10Ms * 10 + 120000) * it2_BaseDen / (it2_BaseNum * 1000));
 
                 // 查看设备当前的播放情况
-                int c1_Flag, c1_IsPlaying, c1_BaseNum, c1_BaseDen;
-                long c1_StartDts, c1_StartTick, c1_PlayDts, c1_RecordTick;
-                PushServer.GetInstance(0).GetNowPlayInfo(out c1_Flag, out c1_IsPlaying, out c1_StartDts, out c1_StartTick,
-                    out c1_BaseNum, out c1_BaseDen, out c1_PlayDts, out c1_RecordTick);
-                int c2_Flag, c2_IsPlaying, c2_BaseNum, c2_BaseDen;
-                long c2_StartDts, c2_StartTick, c2_PlayDts, c2_RecordTick;
-                PushServer.GetInstance(1).GetNowPlayInfo(out c2_Flag, out c2_IsPlaying, out c2_StartDts, out c2_StartTick,
-                    out c2_BaseNum, out c2_BaseDen, out c2_PlayDts, out c2_RecordTick);
+                int c1_OutDelay10Ms, c1_PlayStatus, c1_BaseNum, c1_BaseDen;
+                long c1_PlayDts, c1_PlayPts, c1_StartDts, c1_StartTick;
+                PushServer.GetInstance(0).GetNowPlayInfo(out c1_OutDelay10Ms, out c1_PlayStatus, out c1_PlayDts, out c1_PlayPts,
+                    out c1_BaseNum, out c1_BaseDen, out c1_StartDts, out c1_StartTick);
+                int c2_OutDelay10Ms, c2_PlayStatus, c2_BaseNum, c2_BaseDen;
+                long c2_PlayDts, c2_PlayPts, c2_StartDts, c2_StartTick;
+                PushServer.GetInstance(1).GetNowPlayInfo(out c2_OutDelay10Ms, out c2_PlayStatus, out c2_PlayDts, out c2_PlayPts,
+                    out c2_BaseNum, out c2_BaseDen, out c2_StartDts, out c2_StartTick);
 
                 // long.MinValue means the device is not playing or reported incomplete timing, and
                 // lies below every window. Otherwise its last recorded dts is extrapolated by the
                 // ticks elapsed since it was recorded.
-                long c1_Index = long.MinValue;
-                long c2_Index = long.MinValue;
-                if (c1_IsPlaying == 1 && c1_PlayDts > 0 && c1_RecordTick > 0 && c1_BaseNum > 0 && c1_BaseDen > 0)
+                long c1_NowDts = long.MinValue;
+                long c2_NowDts = long.MinValue;
+                if (c1_PlayStatus == 1 && c1_StartDts > 0 && c1_StartTick > 0 && c1_BaseNum > 0 && c1_BaseDen > 0)
                 {
-                    c1_Index = c1_PlayDts + (long)((double)(timeTick - c1_RecordTick) * c1_BaseDen / (c1_BaseNum * 1000));
+                    c1_NowDts = c1_StartDts + (long)((double)(timeTick - c1_StartTick) * c1_BaseDen / (c1_BaseNum * 1000));
                 }
-                if (c2_IsPlaying == 1 && c2_PlayDts > 0 && c2_RecordTick > 0 && c2_BaseNum > 0 && c2_BaseDen > 0)
+                if (c2_PlayStatus == 1 && c2_StartDts > 0 && c2_StartTick > 0 && c2_BaseNum > 0 && c2_BaseDen > 0)
                 {
-                    c2_Index = c2_PlayDts + (long)((double)(timeTick - c2_RecordTick) * c2_BaseDen / (c2_BaseNum * 1000));
+                    c2_NowDts = c2_StartDts + (long)((double)(timeTick - c2_StartTick) * c2_BaseDen / (c2_BaseNum * 1000));
                 }
 
                 // 首先，判断采用哪种均衡匹配机制
@@ -130,75 +130,75 @@ namespace PeldaVio
                 // Same bit layout as it1_Match, but for device 1 (c2): bit 1 matches list[0], bit
                 // 2 matches list[1].
                 int it2_Match = 0;
-                if (c1_BaseNum == it1_BaseNum && c1_BaseDen == it1_BaseDen && c1_Index > s1_MinDts && c1_Index < s1_MaxDts)
+                if (c1_BaseNum == it1_BaseNum && c1_BaseDen == it1_BaseDen && c1_NowDts > s1_MinDts && c1_NowDts < s1_MaxDts)
                 {
                     it1_Match |= 1;
                     // Distance in dts units between the window midpoint and the device's
                     // extrapolated position.
-                    Console.WriteLine("ms1 = " + (((s1_MaxDts + s1_MinDts) / 2) - c1_Index));
+                    Console.WriteLine("ms1 = " + (((s1_MaxDts + s1_MinDts) / 2) - c1_NowDts));
                 }
-                if (c1_BaseNum == it2_BaseNum && c1_BaseDen == it2_BaseDen && c1_Index > s2_MinDts && c1_Index < s2_MaxDts)
+                if (c1_BaseNum == it2_BaseNum && c1_BaseDen == it2_BaseDen && c1_NowDts > s2_MinDts && c1_NowDts < s2_MaxDts)
                 {
                     it1_Match |= 2;
-                    Console.WriteLine("ms2 = " + (((s2_MaxDts + s2_MinDts) / 2) - c1_Index));
+                    Console.WriteLine("ms2 = " + (((s2_MaxDts + s2_MinDts) / 2) - c1_NowDts));
                 }
-                if (c2_BaseNum == it1_BaseNum && c2_BaseDen == it1_BaseDen && c2_Index > s1_MinDts && c2_Index < s1_MaxDts)
+                if (c2_BaseNum == it1_BaseNum && c2_BaseDen == it1_BaseDen && c2_NowDts > s1_MinDts && c2_NowDts < s1_MaxDts)
                 {
                     it2_Match |= 1;
-                    Console.WriteLine("ms3 = " + (((s1_MaxDts + s1_MinDts) / 2) - c2_Index));
+                    Console.WriteLine("ms3 = " + (((s1_MaxDts + s1_MinDts) / 2) - c2_NowDts));
                 }
-                if (c2_BaseNum == it2_BaseNum && c2_BaseDen == it2_BaseDen && c2_Index > s2_MinDts && c2_Index < s2_MaxDts)
+                if (c2_BaseNum == it2_BaseNum && c2_BaseDen == it2_BaseDen && c2_NowDts > s2_MinDts && c2_NowDts < s2_MaxDts)
                 {
                     it2_Match |= 2;
-                    Console.WriteLine("ms4 = " + (((s2_MaxDts + s2_MinDts) / 2) - c2_Index));
+                    Console.WriteLine("ms4 = " + (((s2_MaxDts + s2_MinDts) / 2) - c2_NowDts));
                 }
 
                 // 当前匹配情况
                 bool switchFlag = false; // 是否需要交换
-                int[] ff = new int[2];
+                int[] listStatus = new int[2];
                 for (int i = 0; i < 2; i++)
                 {
-                    ff[i] = 0;
+                    listStatus[i] = 0;
                 }
 
-                // When either device matches both items, ff stays all 0, so no step offers the
-                // cache.
+                // When either device matches both items, listStatus stays all 0, so no step offers
+                // the cache.
                 if (it1_Match == 3 || it2_Match == 3)
                 {
                     // 此时可以两个设备任意分配
                 }
                 else if (it1_Match == 1)
                 {
-                    ff[0] = 2;
+                    listStatus[0] = 2;
                     if (it2_Match == 2)
                     {
-                        ff[1] = 2;
+                        listStatus[1] = 2;
                     }
                 }
                 else if (it1_Match == 2)
                 {
                     switchFlag = true;
-                    ff[0] = 2;
+                    listStatus[0] = 2;
                     if (it2_Match == 1)
                     {
-                        ff[1] = 2;
+                        listStatus[1] = 2;
                     }
                 }
                 else if (it2_Match == 1)
                 {
                     switchFlag = true;
-                    ff[1] = 2;
+                    listStatus[1] = 2;
                     if (it1_Match == 2)
                     {
-                        ff[0] = 2;
+                        listStatus[0] = 2;
                     }
                 }
                 else if (it2_Match == 2)
                 {
-                    ff[1] = 2;
+                    listStatus[1] = 2;
                     if (it1_Match == 1)
                     {
-                        ff[0] = 2;
+                        listStatus[0] = 2;
                     }
                 }
 
@@ -223,7 +223,6 @@ namespace PeldaVio
                 }
 
                 // 查看匹配情况，设置投屏对应
-                stepCount = 0;
                 for (int i = 0; i < 2; i++)
                 {
                     stepToScreen[i] = stepToList[i];
@@ -240,7 +239,7 @@ namespace PeldaVio
                     // playUriStatus is indexed by keyed-step order. 2 means a device already plays
                     // this content and the cache can be offered, 1 means the user accepted it, and
                     // 0 means a fresh push.
-                    playUriStatus[i] = ff[stepToScreen[i]];
+                    playUriStatus[i] = listStatus[stepToScreen[i]];
                 }
 
                 string str1 = "stepToList=", str2 = "stepToScreen=", str3 = "playUriStatus=";
@@ -291,7 +290,6 @@ namespace PeldaVio
             int color = 2; // 改变顶部颜色
             WIN32Interop.UseDarkMode(Hwnd.Handle, true); // 改变顶部样式
             WIN32Interop.SetTitleBkColor(Hwnd.Handle, color); // 设置标题栏颜色
-            PlayHot obj = this;
             showWindowFlag = true;
 
             // 检测是否可用缓存
@@ -300,7 +298,7 @@ namespace PeldaVio
                 if (playUriStatus[nowStepTextKeyIndex] == 2)
                 {
                     MessageBoxEx messageBox = new MessageBoxEx("是否使用已缓存视频？", "检测到 " + nowStepTextKey + " 已经在缓存", "确认", true, "使用缓存", "重新投屏");
-                    messageBox.Owner = obj;
+                    messageBox.Owner = this;
                     // Fires only on the "使用缓存" button. "重新投屏" just closes the dialog, leaving
                     // status 2 until the web push resets it.
                     messageBox.ValueReturned += delegate (bool value)
@@ -582,7 +580,6 @@ namespace PeldaVio
             }
 
             // 检测是否可用缓存
-            PlayHot obj = this;
             if (nowStepTextKey != "")
             {
                 // Counts keyed steps shown so far, giving the playUriStatus slot for this step.
@@ -593,7 +590,7 @@ namespace PeldaVio
                 if (playUriStatus[nowStepTextKeyIndex] == 2 && showWindowFlag)
                 {
                     MessageBoxEx messageBox = new MessageBoxEx("是否使用已缓存视频？", "检测到 " + nowStepTextKey + " 已经在缓存", "确认", true, "使用缓存", "重新投屏");
-                    messageBox.Owner = obj;
+                    messageBox.Owner = this;
                     messageBox.ValueReturned += delegate (bool value)
                     {
                         playUriStatus[nowStepTextKeyIndex] = 1;
