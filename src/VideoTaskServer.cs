@@ -1,4 +1,3 @@
-using PeldaVio;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -53,7 +52,6 @@ namespace PeldaVio
 			this.uriStatus = new int[2];
 			this.canQueryFlag = new int[2];
 
-			this.father = father;
 			this.startTick = PushServer.GetRunTime();
 			this.setDelayValue = new int[2];
 
@@ -65,12 +63,12 @@ namespace PeldaVio
 				canQueryFlag[0] = 0;
 				Console.WriteLine("play 1");
 
-				MainWindow x = (MainWindow)father;
-				x.vlcUri[0] = leftUri;
+				MainWindow mainWindow = (MainWindow)father;
+				mainWindow.vlcUri[0] = leftUri;
 				WaitCallback work = o =>
 				{
 					PushServer.GetInstance(0).SyncStop();
-					x.StartDelayPlay(0);
+					mainWindow.StartDelayPlay(0);
 					this.canQueryFlag[0] = 1;
 				};
 				ThreadPool.QueueUserWorkItem(work);
@@ -82,12 +80,12 @@ namespace PeldaVio
 			{
 				canQueryFlag[1] = 0;
 				Console.WriteLine("play 2");
-				MainWindow x = (MainWindow)father;
-				x.vlcUri[1] = rightUri;
+				MainWindow mainWindow = (MainWindow)father;
+				mainWindow.vlcUri[1] = rightUri;
 				WaitCallback work = o =>
 				{
 					PushServer.GetInstance(1).SyncStop();
-					x.StartDelayPlay(1);
+					mainWindow.StartDelayPlay(1);
 					this.canQueryFlag[1] = 1;
 				};
 				ThreadPool.QueueUserWorkItem(work);
@@ -97,8 +95,6 @@ namespace PeldaVio
 
 			// Neither timer starts here; StartServer begins the query timer, and a successful
 			// match starts the delay timer.
-			this.queryFFmpegTimer = null;
-			this.setDelayFFmpegTimer = null;
 			queryFFmpegTimer = new DispatcherTimer();
 			queryFFmpegTimer.Tick += new EventHandler(queryFFmpegTimeout);
 			queryFFmpegTimer.Interval = TimeSpan.FromMilliseconds(100);
@@ -132,27 +128,27 @@ namespace PeldaVio
 			}
 
 			long nowTick = PushServer.GetRunTime();
-			bool werteFlag = false;
+			bool setDelayFlag = false;
 			// Estimates the data's current time from wall time at read plus native run ticks
 			// elapsed since then.
 			DateTime readData = this.readDataTime.AddMilliseconds(nowTick - this.readDataTick);
 			TimeSpan timeSpan = readData.Subtract(this.recordTime);
-			long timeSpawnLong = (long)timeSpan.TotalMilliseconds;
+			long timeSpanMs = (long)timeSpan.TotalMilliseconds;
 			
 			long[] begin_dts = new long[2];
 			long[] over_dts = new long[2];
 
 			// A window of 120 s either side of the expected position, in stream time base units:
 			// with base 1/90000, 120000 ms spans 10,800,000 units.
-			begin_dts[0] = playDts[0] + (long)(((timeSpawnLong + delay10Ms[0] * 10 - 120000)) * (double)baseDen[0] / (baseNum[0] * 1000));
-			over_dts[0] = playDts[0] + (long)(((timeSpawnLong + delay10Ms[0] * 10 + 120000)) * (double)baseDen[0] / (baseNum[0] * 1000));
-			begin_dts[1] = playDts[1] + (long)(((timeSpawnLong + delay10Ms[1] * 10 - 120000)) * (double)baseDen[1] / (baseNum[1] * 1000));
-			over_dts[1] = playDts[1] + (long)(((timeSpawnLong + delay10Ms[1] * 10 + 120000)) * (double)baseDen[1] / (baseNum[1] * 1000));
+			begin_dts[0] = playDts[0] + (long)(((timeSpanMs + delay10Ms[0] * 10 - 120000)) * (double)baseDen[0] / (baseNum[0] * 1000));
+			over_dts[0] = playDts[0] + (long)(((timeSpanMs + delay10Ms[0] * 10 + 120000)) * (double)baseDen[0] / (baseNum[0] * 1000));
+			begin_dts[1] = playDts[1] + (long)(((timeSpanMs + delay10Ms[1] * 10 - 120000)) * (double)baseDen[1] / (baseNum[1] * 1000));
+			over_dts[1] = playDts[1] + (long)(((timeSpanMs + delay10Ms[1] * 10 + 120000)) * (double)baseDen[1] / (baseNum[1] * 1000));
 
 
 
 
-			int left_out_delay100ms;
+			int left_out_delay10ms;
 			int left_play_status;
 			long left_playDts;
 			long left_play_pts;
@@ -161,7 +157,7 @@ namespace PeldaVio
 			long left_start_dts;
 			long left_start_tick;
 			PushServer.GetInstance(0).GetNowPlayInfo(
-				out left_out_delay100ms,
+				out left_out_delay10ms,
 				out left_play_status,
 				out left_playDts,
 				out left_play_pts,
@@ -170,7 +166,7 @@ namespace PeldaVio
 				out left_start_dts,
 				out left_start_tick);
 
-			int right_out_delay100ms;
+			int right_out_delay10ms;
 			int right_play_status;
 			long right_playDts;
 			long right_play_pts;
@@ -179,7 +175,7 @@ namespace PeldaVio
 			long right_start_dts;
 			long right_start_tick;
 			PushServer.GetInstance(1).GetNowPlayInfo(
-				out right_out_delay100ms,
+				out right_out_delay10ms,
 				out right_play_status,
 				out right_playDts,
 				out right_play_pts,
@@ -236,7 +232,7 @@ namespace PeldaVio
 					queryFFmpegTimer.Stop();
 					if (this.setDelayValue[0] != 0 || this.setDelayValue[1] != 0)
 					{
-						werteFlag = true;
+						setDelayFlag = true;
 						setDelayFFmpegTimer.Start();
 						return;
 					}
@@ -291,14 +287,14 @@ namespace PeldaVio
 					queryFFmpegTimer.Stop();
 					if (this.setDelayValue[0] != 0 || this.setDelayValue[1] != 0)
 					{
-						werteFlag = true;
+						setDelayFlag = true;
 						setDelayFFmpegTimer.Start();
 						return;
 					}
 				}
 			}
 
-			if (!werteFlag && canQueryFlag[0] == 1 && canQueryFlag[1] == 1)
+			if (!setDelayFlag && canQueryFlag[0] == 1 && canQueryFlag[1] == 1)
 			{
 				queryCount++;
 				if (queryCount >= 80)
@@ -312,8 +308,8 @@ namespace PeldaVio
 
 		private void queryError()
 		{
-			MainWindow x = (MainWindow)father;
-			x.ShowMessageBoxEx("您的投屏地址错误", "可能您使用了错误的视频地址", "错误", false, "确认", "取消");
+			MainWindow mainWindow = (MainWindow)father;
+			mainWindow.ShowMessageBoxEx("您的投屏地址错误", "可能您使用了错误的视频地址", "错误", false, "确认", "取消");
 		}
 
 
@@ -336,9 +332,9 @@ namespace PeldaVio
 			{
 				for (int i = 0; i < 2; i++)
 				{
-					var x = (MainWindow)father;
-					x.liveDelay100Ms[i] = this.setDelayValue[i];
-					x.SetDelayBtnText(i, x.liveFlag[i], x.liveDelay100Ms[i]);
+					var mainWindow = (MainWindow)father;
+					mainWindow.liveDelay100Ms[i] = this.setDelayValue[i];
+					mainWindow.SetDelayBtnText(i, mainWindow.liveFlag[i], mainWindow.liveDelay100Ms[i]);
 				}
 
 				setDelayFFmpegTimer.Stop();
@@ -354,9 +350,9 @@ namespace PeldaVio
 					setDelayValue[1] = right_outDelay10Ms / 10;
 					for (int i = 0; i < 2; i++)
 					{
-						var x = (MainWindow)father;
-						x.liveDelay100Ms[i] = this.setDelayValue[i];
-						x.SetDelayBtnText(i, x.liveFlag[i], x.liveDelay100Ms[i]);
+						var mainWindow = (MainWindow)father;
+						mainWindow.liveDelay100Ms[i] = this.setDelayValue[i];
+						mainWindow.SetDelayBtnText(i, mainWindow.liveFlag[i], mainWindow.liveDelay100Ms[i]);
 					}
 
 					setDelayFFmpegTimer.Stop();
