@@ -443,26 +443,26 @@ namespace PeldaVio
             }
         }
 
-        private int ToGetVolum(int index)
+        private int ToGetVolume(int index)
         {
             return Player(index).Audio.Volume;
         }
 
-        private delegate int GetVolumCallback(int index);
-        public int GetVolum(int index)
+        private delegate int GetVolumeCallback(int index);
+        public int GetVolume(int index)
         {
             if (!this.Dispatcher.CheckAccess())
             {
                 try
                 {
-                    GetVolumCallback theCallback = new GetVolumCallback(ToGetVolum);
+                    GetVolumeCallback theCallback = new GetVolumeCallback(ToGetVolume);
                     return (int)this.Dispatcher.Invoke(theCallback, index);
                 }
                 catch { return 0; }
             }
             else
             {
-                return ToGetVolum(index);
+                return ToGetVolume(index);
             }
         }
 

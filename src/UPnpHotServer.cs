@@ -192,10 +192,10 @@ namespace PeldaVio
                             // DTDs named in the metadata.
                             xml.XmlResolver = null;
                             xml.LoadXml(meta);
-                            XmlNode dotNetNode = xml.DocumentElement;
+                            XmlNode rootNode = xml.DocumentElement;
                             // Only grandchildren of the root are examined, and the last element
                             // named "title" wins. Malformed XML leaves the title empty.
-                            foreach (XmlNode node in dotNetNode)
+                            foreach (XmlNode node in rootNode)
                             {
                                 foreach (XmlNode subNode in node)
                                 {
@@ -234,17 +234,16 @@ namespace PeldaVio
         /// </summary>
         public static int UpnpRequestFunc(IntPtr a, int b, out IntPtr outResultBuf)
         {
-            string a_str = Marshal.PtrToStringAnsi(a);
+            string getMessage = Marshal.PtrToStringAnsi(a);
             Marshal.FreeCoTaskMem(a);
             string ret = "";
-            if (a_str == "OnGetTransportInfo")
+            if (getMessage == "OnGetTransportInfo")
             {
-                string CurrentTransportState = "PLAYING";
-                ret += "CurrentTransportState\r\n" + CurrentTransportState + "\r\n";
+                ret += "CurrentTransportState\r\n" + "PLAYING" + "\r\n";
                 ret += "CurrentTransportStatus\r\n" + "OK" + "\r\n";
                 ret += "CurrentSpeed\r\n" + "1" + "\r\n";
             }
-            else if (a_str == "OnGetPositionInfo")
+            else if (getMessage == "OnGetPositionInfo")
             {
                 ret += "Track\r\n" + "1" + "\r\n";
                 ret += "TrackDuration\r\n" + "00:00:00" + "\r\n";
@@ -256,7 +255,7 @@ namespace PeldaVio
             // The size is counted in characters while the bytes come from the ANSI code page. The
             // two match here because every reply string is ASCII. The native side receives this
             // buffer and is left to free it.
-            int outBufSize = (int)(ret.Length);
+            int outBufSize = ret.Length;
             outResultBuf = Marshal.AllocCoTaskMem(outBufSize);
             byte[] retBytes = System.Text.Encoding.Default.GetBytes(ret);
             Marshal.Copy(retBytes, 0, outResultBuf, outBufSize);
@@ -265,14 +264,14 @@ namespace PeldaVio
 
         private static void DoWork()
         {
-            instance.DoWork2();
+            instance.DoInstanceWork();
         }
 
         /// <summary>
         /// The callbacks must be registered before StartUPnp so that no event arrives without a
         /// handler.
         /// </summary>
-        private void DoWork2()
+        private void DoInstanceWork()
         {
             callBackPrintFunc = LogPrintFunc;
             callBackRecvUPnpFunc = RecvUPnpFunc;
@@ -281,21 +280,21 @@ namespace PeldaVio
             SetCallBackRecvUPnp(callBackRecvUPnpFunc);
             SetCallBackUpnpRequest(callBackUpnpRequestFunc);
 
-            byte[] name1 = Encoding.UTF8.GetBytes(name);
-            byte[] uuid1 = Encoding.UTF8.GetBytes(uuidData);
+            byte[] nameBytes = Encoding.UTF8.GetBytes(name);
+            byte[] uuidBytes = Encoding.UTF8.GetBytes(uuidData);
             // Each buffer is at least 100 bytes. Only the real byte count is passed along, and no
             // terminator is written.
-            IntPtr name2 = Marshal.AllocCoTaskMem(Math.Max(100, name1.Length));
-            Marshal.Copy(name1, 0, name2, name1.Length);
-            IntPtr uuid2 = Marshal.AllocCoTaskMem(Math.Max(100, uuid1.Length));
-            Marshal.Copy(uuid1, 0, uuid2, uuid1.Length);
+            IntPtr nameIntPtr = Marshal.AllocCoTaskMem(Math.Max(100, nameBytes.Length));
+            Marshal.Copy(nameBytes, 0, nameIntPtr, nameBytes.Length);
+            IntPtr uuidIntPtr = Marshal.AllocCoTaskMem(Math.Max(100, uuidBytes.Length));
+            Marshal.Copy(uuidBytes, 0, uuidIntPtr, uuidBytes.Length);
             
-            StartUPnp(0, name2, name1.Length, uuid2, uuid1.Length);
+            StartUPnp(0, nameIntPtr, nameBytes.Length, uuidIntPtr, uuidBytes.Length);
 
             // The buffers are released only after StartUPnp returns. If that call blocks while
             // serving, they stay allocated until the server stops.
-            Marshal.FreeCoTaskMem(name2);
-            Marshal.FreeCoTaskMem(uuid2);
+            Marshal.FreeCoTaskMem(nameIntPtr);
+            Marshal.FreeCoTaskMem(uuidIntPtr);
         }
 
 

@@ -162,13 +162,13 @@ namespace PeldaVio
                             XmlNode xmlNode = xmlDoc.DocumentElement;
                             foreach (XmlNode node in xmlNode.ChildNodes)
                             {
-                                foreach (XmlNode chlidNode in node.ChildNodes)
+                                foreach (XmlNode childNode in node.ChildNodes)
                                 {
-                                    Console.WriteLine(chlidNode.LocalName + "=" + chlidNode.InnerText);
-                                    if (chlidNode.LocalName == "title")
+                                    Console.WriteLine(childNode.LocalName + "=" + childNode.InnerText);
+                                    if (childNode.LocalName == "title")
                                     {
                                         haveTitle = true;
-                                        titleStr = chlidNode.InnerText;
+                                        titleStr = childNode.InnerText;
 
                                     }
                                 }
@@ -304,7 +304,7 @@ namespace PeldaVio
             }
             else if (getMessage == "OnGetVolume")
             {
-                resultStr += "CurrentVolume\r\n" + ((MainWindow)father).GetVolum(index) + "\r\n";
+                resultStr += "CurrentVolume\r\n" + ((MainWindow)father).GetVolume(index) + "\r\n";
             }
 
 

@@ -278,32 +278,32 @@ namespace PeldaVio
         /// </summary>
         public static int UpnpRequestFunc(IntPtr a, int b, out IntPtr outResultBuf)
         {
-            string s = Marshal.PtrToStringAnsi(a);
+            string getMessage = Marshal.PtrToStringAnsi(a);
             Marshal.FreeCoTaskMem(a);
 
             string dataStr = "";
-            if (s == "OnGetTransportInfo")
+            if (getMessage == "OnGetTransportInfo")
             {
-                string tranS = "NO_MEDIA_PRESENT";
+                string transportState = "NO_MEDIA_PRESENT";
                 int playStatus = ((MainWindow)father).GetPlayStatus(index);
                 // 1 is playing and 2 is paused. Anything else is reported as stopped.
                 if (playStatus == 1)
                 {
-                    tranS = "PLAYING";
+                    transportState = "PLAYING";
                 }
                 else if (playStatus == 2)
                 {
-                    tranS = "PAUSED_PLAYBACK";
+                    transportState = "PAUSED_PLAYBACK";
                 }
                 else
                 {
-                    tranS = "STOPPED";
+                    transportState = "STOPPED";
                 }
-                dataStr += "CurrentTransportState\r\n" + tranS + "\r\n";
+                dataStr += "CurrentTransportState\r\n" + transportState + "\r\n";
                 dataStr += "CurrentTransportStatus\r\nOK\r\n";
                 dataStr += "CurrentSpeed\r\n1\r\n";
             }
-            else if (s == "OnGetPositionInfo")
+            else if (getMessage == "OnGetPositionInfo")
             {
                 TimeSpan currTimeSpan = TimeSpan.FromMilliseconds(((MainWindow)father).GetPlayTime(index));
                 TimeSpan totalTimeSpan = ((MainWindow)father).GetPlayTotalTime(index);
@@ -317,9 +317,9 @@ namespace PeldaVio
                 dataStr += "RelCount\r\n2147483647\r\n";
                 dataStr += "AbsCount\r\n2147483647\r\n";
             }
-            if(s == "OnGetVolume")
+            if(getMessage == "OnGetVolume")
             {
-                dataStr += "CurrentVolume\r\n" + ((MainWindow)father).GetVolum(index)+ "\r\n";
+                dataStr += "CurrentVolume\r\n" + ((MainWindow)father).GetVolume(index)+ "\r\n";
             }
 
             int dataSize = dataStr.Length;
@@ -327,7 +327,7 @@ namespace PeldaVio
             byte[] dataBuf = Encoding.Default.GetBytes(dataStr);
             Marshal.Copy(dataBuf, 0, outResultBuf, dataSize);
 
-            return (dataSize);
+            return dataSize;
         }
 
         private static void DoWork()
@@ -342,18 +342,18 @@ namespace PeldaVio
             SetCallBackRecvUPnp(callBackRecvUPnpFunc);
             SetCallBackUpnpRequest(callBackUpnpRequestFunc);
 
-            byte[] nameData = System.Text.Encoding.UTF8.GetBytes(name);
-            byte[] uuidData = System.Text.Encoding.UTF8.GetBytes(UPnpServer2.uuidData);
-            IntPtr ptr1 = Marshal.AllocCoTaskMem(100);
-            Marshal.Copy(nameData, 0, ptr1, nameData.Length);
-            IntPtr ptr2 = Marshal.AllocCoTaskMem(100);
-            Marshal.Copy(uuidData, 0, ptr2, uuidData.Length);
+            byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(name);
+            byte[] uuidBytes = System.Text.Encoding.UTF8.GetBytes(uuidData);
+            IntPtr nameIntPtr = Marshal.AllocCoTaskMem(100);
+            Marshal.Copy(nameBytes, 0, nameIntPtr, nameBytes.Length);
+            IntPtr uuidIntPtr = Marshal.AllocCoTaskMem(100);
+            Marshal.Copy(uuidBytes, 0, uuidIntPtr, uuidBytes.Length);
 
             // Lengths are passed explicitly, so the name and UUID need no terminating zero.
-            StartUPnp(0, ptr1, nameData.Length, ptr2, uuidData.Length);
+            StartUPnp(0, nameIntPtr, nameBytes.Length, uuidIntPtr, uuidBytes.Length);
 
-            Marshal.FreeCoTaskMem(ptr1);
-            Marshal.FreeCoTaskMem(ptr2);
+            Marshal.FreeCoTaskMem(nameIntPtr);
+            Marshal.FreeCoTaskMem(uuidIntPtr);
         }
     }
 }
