@@ -51,12 +51,12 @@ namespace PeldaVio
 		/// Type 1 opens the main site, 2 the purchase page and 1000 a given link; other types do
 		/// nothing.
 		/// </summary>
-		public static void GoToAdPage(int actionType, string actionUrl, int memberbBuyType)
+		public static void GoToAdPage(int actionType, string actionUrl, int memberBuyType)
 		{
 			if (actionType == 1)
 				GoToMainAdPage();
 			else if (actionType == 2)
-				GoToBuyMember(memberbBuyType);
+				GoToBuyMember(memberBuyType);
 			else if (actionType == 1000)
 			{
 				Uri actionUri;

@@ -144,8 +144,7 @@ namespace PeldaVio
             {
                 string key = data.Substring(0, 10) + "<KEY1>";
                 string cipherText = data.Substring(10);
-                string jsonString = EncryptionUtils.AESDecrypt(cipherText, key);
-                result = jsonString;
+                result = EncryptionUtils.AESDecrypt(cipherText, key);
             }
             catch
             {
@@ -161,8 +160,7 @@ namespace PeldaVio
             {
                 string key = data.Substring(0, 10) + "<KEY3>";
                 string cipherText = data.Substring(10);
-                string jsonString = EncryptionUtils.AESDecrypt(cipherText, key);
-                result = jsonString;
+                result = EncryptionUtils.AESDecrypt(cipherText, key);
             }
             catch
             {
@@ -176,21 +174,21 @@ namespace PeldaVio
             string result;
             using (Aes aes = Aes.Create())
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(plainText);
-                byte[] bytes2 = Encoding.UTF8.GetBytes(key);
-                aes.Key = bytes2;
+                byte[] plainBytes = Encoding.UTF8.GetBytes(plainText);
+                byte[] keyBytes = Encoding.UTF8.GetBytes(key);
+                aes.Key = keyBytes;
                 aes.Mode = CipherMode.ECB;
                 aes.Padding = PaddingMode.PKCS7;
                 using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
                 {
-                    byte[] array;
+                    byte[] cipherBytes;
                     using (CryptoStream cryptoStream = new CryptoStream(memoryStream, aes.CreateEncryptor(), CryptoStreamMode.Write))
                     {
-                        cryptoStream.Write(bytes, 0, bytes.Length);
+                        cryptoStream.Write(plainBytes, 0, plainBytes.Length);
                         cryptoStream.FlushFinalBlock();
-                        array = memoryStream.ToArray();
+                        cipherBytes = memoryStream.ToArray();
                     }
-                    result = Convert.ToBase64String(array);
+                    result = Convert.ToBase64String(cipherBytes);
                 }
             }
             return result;
@@ -198,24 +196,24 @@ namespace PeldaVio
 
         public static string AESDecrypt(string cipherText, string key)
         {
-            byte[] array = Convert.FromBase64String(cipherText);
+            byte[] cipherBytes = Convert.FromBase64String(cipherText);
             string result;
             using (Aes aes = Aes.Create())
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(key);
-                aes.Key = bytes;
+                byte[] keyBytes = Encoding.UTF8.GetBytes(key);
+                aes.Key = keyBytes;
                 aes.Mode = CipherMode.ECB;
                 aes.Padding = PaddingMode.PKCS7;
                 using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
                 {
-                    byte[] bytes2;
+                    byte[] plainBytes;
                     using (CryptoStream cryptoStream = new CryptoStream(memoryStream, aes.CreateDecryptor(), CryptoStreamMode.Write))
                     {
-                        cryptoStream.Write(array, 0, array.Length);
+                        cryptoStream.Write(cipherBytes, 0, cipherBytes.Length);
                         cryptoStream.FlushFinalBlock();
-                        bytes2 = memoryStream.ToArray();
+                        plainBytes = memoryStream.ToArray();
                     }
-                    result = Encoding.UTF8.GetString(bytes2);
+                    result = Encoding.UTF8.GetString(plainBytes);
                 }
             }
             return result;

@@ -51,9 +51,9 @@ namespace PeldaVio
         {
             string cpu = "";
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-            foreach (ManagementObject share in searcher.Get())
+            foreach (ManagementObject processor in searcher.Get())
             {
-                cpu = share["ProcessorId"].ToString();
+                cpu = processor["ProcessorId"].ToString();
                 break;
             }
             return cpu;
@@ -66,9 +66,9 @@ namespace PeldaVio
         {
             string disk = "";
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
-            foreach (ManagementObject share in searcher.Get())
+            foreach (ManagementObject drive in searcher.Get())
             {
-                disk = Convert.ToString(share["SerialNumber"]);
+                disk = Convert.ToString(drive["SerialNumber"]);
                 break;
             }
             return disk;

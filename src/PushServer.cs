@@ -116,7 +116,7 @@ namespace PeldaVio
 		/// Must run before any other member: it creates both instances, stores the window the
 		/// callbacks cast to MainWindow, and sets up the native library.
 		/// </summary>
-		public static void InitServer(System.Windows.Window father1)
+		public static void InitServer(System.Windows.Window form)
 		{
 			PushServer.instance = new PushServer[2];
 			PushServer.instance[0] = new PushServer();
@@ -125,7 +125,7 @@ namespace PeldaVio
 			PushServer.instance[1] = new PushServer();
 			PushServer.instance[1]._index = 1;
 
-			father = father1;
+			father = form;
 			// Timing arguments are in 10 ms units, so 300 is 3 s and 250 is 2.5 s.
 			init_ffmpeg(MainWindow.MaxDelay1s, 300, 250);                               // 初始化定时器延时时间
 			// The delegate is stored in the static field before registration so it outlives this
@@ -149,14 +149,14 @@ namespace PeldaVio
 			{
 				GetInstance(index)._startFlag = true;
 
-				MainWindow x = (MainWindow)father;
-				x.startMemberAd(index);
+				MainWindow mainWindow = (MainWindow)father;
+				mainWindow.startMemberAd(index);
 			}
 			else if (status == 300)
 			{
-				MainWindow x = (MainWindow)father;
+				MainWindow mainWindow = (MainWindow)father;
 
-				x.SetVlcPlayStatus(index, 30);
+				mainWindow.SetVlcPlayStatus(index, 30);
 
 				// param1 carries a count in hundreds: for 3500, showCount is 35 and count is 30.
 				int showCount = param1 / 100;
@@ -167,11 +167,11 @@ namespace PeldaVio
 				param["uri"] = GetInstance(index).PlayUri;
 				param["father"] = father;
 				param["status"] = status;
-				x.ChangeVlcPanel(index, 1, param);
+				mainWindow.ChangeVlcPanel(index, 1, param);
 			}
 			else if(status == 310)
 			{
-				MainWindow x = (MainWindow)father;
+				MainWindow mainWindow = (MainWindow)father;
 				//播放正常
 				if(param1 > 3000)
 				{
@@ -185,11 +185,11 @@ namespace PeldaVio
 					param["uri"] = GetInstance(index).PlayUri;
 					param["father"] = father;
 					param["status"] = status;
-					x.ChangeVlcPanel(index, 1, param);
+					mainWindow.ChangeVlcPanel(index, 1, param);
 				}
 				else
 				{
-					x.ChangeVlcPanel(index, -1, null);
+					mainWindow.ChangeVlcPanel(index, -1, null);
 				}
 			}
 			else if(status == 500)

@@ -79,11 +79,11 @@ namespace PeldaVio
         }
 
         //设置错误提示信息
-        private void ToSetErrorInfo(bool showFalg, string errorInfo)
+        private void ToSetErrorInfo(bool showFlag, string errorInfo)
         {
             try
             {
-                if (showFalg)
+                if (showFlag)
                 {
                     label_error.Visibility = Visibility.Visible;
                     label_error.Content = errorInfo;
@@ -95,26 +95,26 @@ namespace PeldaVio
             }
             catch { }
         }
-        private delegate void SetErrorInfoCallback(bool showFalg, string errorInfo);
+        private delegate void SetErrorInfoCallback(bool showFlag, string errorInfo);
         /// <summary>
         /// Called from the HTTP response handlers too. Off the UI thread it runs synchronously
         /// through Dispatcher.Invoke. Exceptions are swallowed, so a failure leaves the label
         /// unchanged.
         /// </summary>
-        public void SetErrorInfo(bool showFalg, string errorInfo)
+        public void SetErrorInfo(bool showFlag, string errorInfo)
         {
             if (!this.Dispatcher.CheckAccess())
             {
                 try
                 {
                     SetErrorInfoCallback theCallback = new SetErrorInfoCallback(ToSetErrorInfo);
-                    this.Dispatcher.Invoke(theCallback, showFalg, errorInfo);
+                    this.Dispatcher.Invoke(theCallback, showFlag, errorInfo);
                 }
                 catch { }
             }
             else
             {
-                ToSetErrorInfo(showFalg, errorInfo);
+                ToSetErrorInfo(showFlag, errorInfo);
             }
         }
 
@@ -325,8 +325,8 @@ namespace PeldaVio
 
                                 string cpuId = MachineUtils.CpuSerialNumber;
                                 string diskId = MachineUtils.DiskSerialNumber;
-                                string uuid_ = bodyJson.Value<string>("cpuId");
-                                string duid_ = bodyJson.Value<string>("diskId");
+                                string cpuId_ = bodyJson.Value<string>("cpuId");
+                                string diskId_ = bodyJson.Value<string>("diskId");
 
                                 string token_ = bodyJson.Value<string>("token");
                                 string userId_ = bodyJson.Value<string>("userId");
@@ -338,7 +338,7 @@ namespace PeldaVio
                                 // Accepted only when the server echoes this machine's CPU and disk
                                 // IDs and sends a token, user ID and user name. Otherwise control
                                 // falls through to the generic error.
-                                if (cpuId == uuid_ && diskId == duid_ && token_ != null && userId_ != null && userName_ != null)
+                                if (cpuId == cpuId_ && diskId == diskId_ && token_ != null && userId_ != null && userName_ != null)
                                 {
                                     MemberServer.GetInstance().SetMemberInfo(userId_, userName_, token_, memberFlag_, expireTick_, memberExpire_);
 
@@ -427,7 +427,6 @@ namespace PeldaVio
                                         JObject dataBody = jsonData.Value<JObject>("data");
                                         string updateVersion = dataBody.Value<string>("minVersion");
                                         Version newVersion = new Version(updateVersion);
-                                        Version nowVersion = MachineUtils.AssemblyVersion;
                                         if (MachineUtils.AssemblyVersion < newVersion)
                                         {
                                             ShowUpdateVersion(dataBody.Value<string>("updateUrl"));
